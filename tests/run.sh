@@ -3,7 +3,7 @@
 set -u
 cd "$(dirname "$0")/.."
 [ -n "${DISPLAY:-}" ] || exec xvfb-run -a bash "$0" "$@"
-SRC=src/_origen/v2.6.00/Pildora/Pildora_UsuariosFinales_2026-10-18/Src
+SRC=src/Pildora
 EXE=$PWD/$SRC/bin/Release/net48/Pildora.exe
 T=$(mktemp -d); trap 'rm -rf "$T"' EXIT
 dotnet build "$SRC/Pildora.csproj" -c Release -nologo -v q || exit 1
