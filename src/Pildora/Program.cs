@@ -147,14 +147,14 @@ static class Program
         StringBuilder sb = new StringBuilder();
         foreach (string n in a.GetManifestResourceNames())
         {
-            Stream s = a.GetManifestResourceStream(n);
-            try { sb.AppendLine(n + "\t" + s.Length + " bytes"); }
-            finally { if (s != null) s.Dispose(); }
+            using (Stream s = a.GetManifestResourceStream(n))
+                sb.AppendLine(n + "\t" + s.Length + " bytes");
         }
         return sb.ToString();
     }
 
-    static Stream ToStream(string s) {
+    static Stream ToStream(string s)
+    {
         return new MemoryStream(Encoding.UTF8.GetBytes(s));
     }
 
@@ -337,7 +337,7 @@ static class Program
             }
             catch (Exception ex)
             {
-                string m = "" +
+                string m =
                     "No se pudo iniciar WebView2.\r\n\r\n" + ex.Message +
                     "\r\n\r\nSi este equipo no tiene el runtime Microsoft Edge WebView2, " +
                     "instalelo desde:\r\nhttps://go.microsoft.com/fwlink/p/?LinkId=2124703";
