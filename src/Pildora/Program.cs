@@ -463,8 +463,7 @@ static class Program
         try
         {
             string gotReady = "NO";
-            int si;
-            for (si = 0; si < 1200; si++)
+            for (int si = 0; si < 1200; si++)
             {
                 string v = Unq(await core.ExecuteScriptAsync(
                     "(window.PELNOTIX_LOCAL&&window.PELNOTIX_LOCAL.ready)?('R|'+window.PELNOTIX_LOCAL.sig):(window.PELNOTIX_LOCAL?('E|'+window.PELNOTIX_LOCAL.error):'W')"));
@@ -478,18 +477,15 @@ static class Program
             _log.Add("T_MOTOR_READY_MS=" + MS() + " READY=" + gotReady);
 
             string pageTiming = "";
-            string titleText;
-            string hasSearch;
-            string hasList;
             string resText = "";
             try
             {
                 pageTiming = Unq(await core.ExecuteScriptAsync("JSON.stringify(window.__JLTM||{})"));
             }
             catch { }
-            titleText = Unq(await core.ExecuteScriptAsync("document.title"));
-            hasSearch = Unq(await core.ExecuteScriptAsync("String(!!document.getElementById('q'))"));
-            hasList = Unq(await core.ExecuteScriptAsync("String(!!document.getElementById('list'))"));
+            string titleText = Unq(await core.ExecuteScriptAsync("document.title"));
+            string hasSearch = Unq(await core.ExecuteScriptAsync("String(!!document.getElementById('q'))"));
+            string hasList = Unq(await core.ExecuteScriptAsync("String(!!document.getElementById('list'))"));
 
             if (shotPath != null)
             {
@@ -508,8 +504,7 @@ static class Program
 
             await core.ExecuteScriptAsync(Harness());
 
-            int tries;
-            for (tries = 0; tries < 1200; tries++)
+            for (int tries = 0; tries < 1200; tries++)
             {
                 string r = Unq(await core.ExecuteScriptAsync("window.__JLTEST__||''"));
                 if (r.Length > 0)
